@@ -472,6 +472,7 @@ namespace BMS_B7
 			if(netAdapterSettings.ContainsKey(hname)) { adps = netAdapterSettings[hname]; }
 			if(adps == null) {
 				adps = new AdapterSetting(hname, model, serial, maxch);
+				adps.Id = id;
 				// The file name uses model and serial while the key is the host name, so a host
 				// name change leaves the old file behind under the same name.
 				string file = string.Format("{0}\\{1}.{2}.Setting.xml", AdaptersSettingPath, model, serial);

@@ -720,7 +720,7 @@ namespace BMS_B7
 
             // High Temperature Record
             Battery.HiTemp.idate.date = cbuf.GetWord(res, 111, cbuf.Endian.Big);
-            Battery.HiTemp.itemp.temp = res[93];
+            Battery.HiTemp.itemp.temp = res[113];
         }
         private uint sbd_to_valnorix_capacity(ushort bmode, uint dvol, uint scap)
         {
@@ -1122,7 +1122,7 @@ namespace BMS_B7
             // fill data
             ci.Graph = new GraphInfo(pCnt);
             // Sample interval in the header, later used by LogRecRead to scale capacity.
-            ci.Graph.interval = (int)res[0x18];   // roffset interval
+            ci.Graph.interval = res[0x18];   // roffset interval
 
             // log is v-map or digital
             ushort gtype = res[0x46];     // datatype (0: nothing, 1: digital, 2: map)

@@ -589,6 +589,14 @@ namespace BMS_B7
                 /* Controlの操作無効*/
                 ControlDisable();
 
+                /* 新バージョンの確認 */
+                if (BmsConfig.VerCheck.Ena == 1)
+                {
+                    tBoxStat.Text = Resources.StatusVersionCheck;
+                    Update();
+                    NewReleaseCheck();
+                }
+
                 /* 状態欄表示 */
                 tBoxStat.Text = Resources.StatusInitialize;
                 Update();
@@ -1207,7 +1215,7 @@ namespace BMS_B7
                     {
                         graphDelete = 2; // グラフのみ削除
                     }
-                    else if (ai.Channel[ch].VmcStat == _VmcStat.Discharging)
+                    else if (ai.Channel[ch].VmcStat == _VmcStat.Discharge)
                     {
                         graphDelete = 2;
                     }

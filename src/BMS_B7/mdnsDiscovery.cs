@@ -113,7 +113,7 @@ namespace BMS_B7
         /// query for _valnorix_bms._tcp.local on each one. On any failure all sockets are closed and
         /// EnduraNetException is thrown.
         /// </summary>
-        public void StartBrowse( Action<byte[]> onRecv )
+        public void StartBrowse( Action<byte[]> recv )
         {
             try {
                 // DNS向け マルチキャスト ソケット開く
@@ -145,7 +145,7 @@ namespace BMS_B7
                     //--------------------
                     // 非同期受信開始
                     //--------------------
-                    mdnsState mstate = new mdnsState() { s = s , onRecv = onRecv };
+                    mdnsState mstate = new mdnsState() { s = s , onRecv = recv };
                     // Receiving starts before the query is sent so that fast responses are not
                     // missed.
                     s.BeginReceive( mstate.buff , 0 , mstate.buff.Length , SocketFlags.None , new AsyncCallback( OnmDnsReceive ) , mstate );
@@ -261,9 +261,9 @@ namespace BMS_B7
                             if ( name.SubName( 1 ).ToString() == serviceName ) {
                                 instanceName = name.ToString();
 
-                                // The SRV body is read only for a matching record. For unmatched
-                                // records the reader is not advanced past the data, and the
-                                // exception that can follow lands in the catch, giving scode 0.
+                                // The SRV body is read only for a matching record. The data of
+                                // records left unread (PTR, TXT, other SRV) is passed over by the
+                                // next ReadRecordHeader.
                                 Tmds.MDns.SrvRecord srvRecord = Reader.ReadSrvRecord();
                                 string hostName = srvRecord.Target.ToString();
                                 port = srvRecord.Port;

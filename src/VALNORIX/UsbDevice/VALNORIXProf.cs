@@ -99,8 +99,8 @@ namespace Valnorix.UsbDevice
                     return INVALID_HANDLE_VALUE;
                 }
 
-                // Reuses a device already open under the same path instead of initialising it
-                // again.
+                // Reuses the entry of a path already in the list (Close leaves entries in place)
+                // and initialises its device again.
                 hDev = myDevs.IndexOfKey(devDescr);
                 
                 if (hDev == -1)
@@ -115,6 +115,10 @@ namespace Valnorix.UsbDevice
                     // The index is looked up again after the add because insertion into the sorted
                     // list can shift positions.
                     hDev = myDevs.IndexOfKey(devDescr);
+                }
+                else if (!myDevs.Values[hDev].InitializeDevice(devDescr))
+                {
+                    return INVALID_HANDLE_VALUE;
                 }
             }
             catch
@@ -134,10 +138,9 @@ namespace Valnorix.UsbDevice
         {
             try
             {
-                // Removing an entry shifts the indexes of later paths, so an integer handle held
-                // for another device can point to a different device afterwards.
+                // The entry stays in the list: removing it would shift the handles that other
+                // callers still hold for later paths.
                 WinUsbDevice xDev = myDevs.Values[hUsb];
-                myDevs.RemoveAt(hUsb);
                 xDev.CloseDeviceHandle();
             }
             catch
