@@ -237,7 +237,7 @@ namespace NetCharger
                 r[31] = (byte)N(b, "RemainingCap");
                 Be(r, 44, N(b, "Cycles"));
                 r[46] = (byte)N(b, "NominalCap");
-                Bytes(r, 47, BitConverter.GetBytes(N(b, "Lot")).Reverse().ToArray());
+                ZStr(r, 47, S(b, "Lot"), 5);
                 r[55] = (byte)N(b, "ProductId");
                 r[56] = (byte)N(b, "Version");
                 r[57] = (byte)N(b, "InitialCap");

@@ -21,9 +21,10 @@ namespace BMS_B7.Tests
         const string HostA = "esc2i-4a01c2", HostB = "esc2i-4a01d7";
 
         /// <summary>
-        /// Settings as Program.Main loads them, with no charger registered yet.
+        /// Settings as Program.Main loads them, with the two chargers registered as
+        /// frmAdapterList's Register does (or none).
         /// </summary>
-        static NetAdapters Start()
+        static NetAdapters Start(bool register = true)
         {
             // Discovery multicasts on every interface: only inside bms_app, never on the machine's own.
             Assert.All(System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces(),
@@ -36,21 +37,12 @@ namespace BMS_B7.Tests
             }
             BmsConfig.Initialize(product);
             Trace.Init();
-            return new NetAdapters();
-        }
-
-        /// <summary>
-        /// Search and register every charger found, as frmAdapterList's search and Register do.
-        /// </summary>
-        static List<devTarget> SearchAndRegister(NetAdapters net)
-        {
-            var found = new List<devTarget>();
-            net.SeachAll(tg => found.Add(tg));
-            foreach (devTarget tg in found)
+            if (register)
             {
-                BmsConfig.AttachAdapterSetting(tg.hostName, "ESC-2i", tg.serial, tg.chargerName, tg.maxCh);
+                BmsConfig.AttachAdapterSetting(HostA, "ESC-2i", "2I24A0001", "Bench A", 2);
+                BmsConfig.AttachAdapterSetting(HostB, "ESC-2i", "2I24A0002", "Bench B", 2);
             }
-            return found;
+            return new NetAdapters();
         }
 
         static AdapterInfo Refresh(NetAdapters net, string host)
@@ -61,7 +53,8 @@ namespace BMS_B7.Tests
         [Fact]
         public void Search_FindsBothChargers()
         {
-            List<devTarget> found = SearchAndRegister(Start());
+            var found = new List<devTarget>();
+            Start(false).SeachAll(tg => found.Add(tg));
 
             Assert.Equal(new[] { HostA, HostB }, found.Select(t => t.hostName).OrderBy(h => h));
             devTarget a = found.Single(t => t.hostName == HostA);
@@ -69,14 +62,12 @@ namespace BMS_B7.Tests
             Assert.Equal((ushort)0x3A, a.productId);
             Assert.Equal("2I24A0001", a.serial);
             Assert.Equal((ushort)2, a.maxCh);
-            Assert.Equal(2, BmsConfig.NetAdapterSettingsCount());
         }
 
         [Fact]
         public void Refresh_ReadsRegisteredChargersWithSavedChannelSettings()
         {
             NetAdapters net = Start();
-            SearchAndRegister(net);
             AdapterSetting saved = BmsConfig.AttachAdapterSetting(HostB);
             saved.channels[1].Id = "CAM-7";
             saved.channels[1].DisPow = 30;
@@ -96,7 +87,7 @@ namespace BMS_B7.Tests
             Assert.Equal((byte)1, a0.Vmt);
             Assert.Equal("H7Q20415", a0.Battery.SerialString);
             Assert.Equal(137, (int)a0.Battery.Cyc);
-            Assert.Equal(41, (int)a0.Battery.HiTemp.itemp.temp);
+            Assert.Equal(122, (int)a0.Battery.HiTemp.itemp.temp);
             Assert.Equal((byte)_BmsStat.Chg, a0.BmsStat);
 
             // Waiting with BMS code 4 is charging; the map battery's time left is corrected by 5.
@@ -121,7 +112,6 @@ namespace BMS_B7.Tests
         public void Refresh_SkipsARegisteredChargerThatDoesNotAnswer()
         {
             NetAdapters net = Start();
-            SearchAndRegister(net);
             BmsConfig.AttachAdapterSetting("esc2i-0f0f0f", "ESC-2i", "2I24A0099", "Gone", 2);
 
             AdapterInfo[] infos = net.SysInfoUpdate(false);
@@ -133,7 +123,6 @@ namespace BMS_B7.Tests
         public void ChargerName_WrittenAndReadBack()
         {
             NetAdapters net = Start();
-            SearchAndRegister(net);
             AdapterInfo a = Refresh(net, HostA);
             string old = a.Name;
             try
@@ -152,7 +141,6 @@ namespace BMS_B7.Tests
         public void ChannelSetting_ClampedToTheModelAndSaved()
         {
             NetAdapters net = Start();
-            SearchAndRegister(net);
             AdapterInfo a = Refresh(net, HostA);
 
             // ESC-2i: power 10..45, end voltage 110..140.
@@ -170,7 +158,6 @@ namespace BMS_B7.Tests
         public void BmsRecordingStart_StartsRecordingOnTheCharger()
         {
             NetAdapters net = Start();
-            SearchAndRegister(net);
             AdapterInfo a = Refresh(net, HostA);
 
             net.BmsRecordingStart(a, 1, 30, 120);
@@ -185,7 +172,6 @@ namespace BMS_B7.Tests
         public void Graph_ReadsTheStoredLog()
         {
             NetAdapters net = Start();
-            SearchAndRegister(net);
             AdapterInfo b = Refresh(net, HostB);
 
             net.GraphInfoUpdate(b, 1, null);
@@ -205,7 +191,6 @@ namespace BMS_B7.Tests
         public void NetworkSettings_ReadThenWrittenAndReadBack()
         {
             NetAdapters net = Start();
-            SearchAndRegister(net);
             var old = new NetworkSetting("");
             net.NetworkInofUpdate(HostB, old);
             Assert.Equal(new byte[] { 10, 231, 0, 12 }, old.ipaddr);

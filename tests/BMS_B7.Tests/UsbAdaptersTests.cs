@@ -15,7 +15,7 @@ namespace BMS_B7.Tests
     /// of stubs/usb-sim.xml (a VL-4Si with firmware 6.1 and an ESC-4i with firmware 5.2).
     /// </summary>
     [Collection("BmsConfig")]
-    public class UsbAdaptersTests
+    public class UsbAdaptersTests : IDisposable
     {
         static string ExampleFile([CallerFilePath] string here = "")
         {
@@ -34,6 +34,12 @@ namespace BMS_B7.Tests
             File.Copy(ExampleFile(), simFile);
             Environment.SetEnvironmentVariable("VALNORIX_USB_SIM", simFile);
             return new UsbAdapters();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("VALNORIX_USB_SIM", null);
+            File.Delete(simFile);
         }
 
         static AdapterInfo Model(AdapterInfo[] infos, string name)
@@ -206,14 +212,15 @@ namespace BMS_B7.Tests
             Assert.Equal("", esc.Channel[0].Graph.SerialString);
             Assert.Equal(5, esc.Channel[0].Graph.Pid);
 
-            // frmGraph's delete (behind the option key), then the status read-back.
-            usb.GraphInfoDelelte(vl, 0);
-            usb.SysInfoUpdate(vl);
-            Assert.False(vl.Channel[0].IsGraphExist());
-            vl.Channel[0].Graph = null;
-            usb.GraphInfoUpdate(vl, 0, null);
-            Assert.Null(vl.Channel[0].Graph);
-            Assert.True(Model(usb.SysInfoUpdate(true), "ESC-4i").Channel[0].IsGraphExist());
+            // frmGraph's delete (behind the option key; enabled for a discharging channel), then
+            // the status read-back.
+            usb.GraphInfoDelelte(esc, 0);
+            usb.SysInfoUpdate(esc);
+            Assert.False(esc.Channel[0].IsGraphExist());
+            esc.Channel[0].Graph = null;
+            usb.GraphInfoUpdate(esc, 0, null);
+            Assert.Null(esc.Channel[0].Graph);
+            Assert.True(Model(usb.SysInfoUpdate(true), "VL-4Si").Channel[0].IsGraphExist());
         }
 
         [Fact]
@@ -225,7 +232,7 @@ namespace BMS_B7.Tests
             AdapterInfo esc = Model(infos, "ESC-4i");
 
             XDocument doc = XDocument.Load(simFile);
-            doc.Root.Elements("Charger").First().Remove();
+            doc.Root.Elements("Charger").Single(c => (string)c.Attribute("name") == "VL-4Si").Remove();
             doc.Save(simFile);
 
             Action[] jobs = {
@@ -255,7 +262,7 @@ namespace BMS_B7.Tests
         {
             Start();
             EnduraUsb eu = new EnduraUsb { RdRetry = 1, WrRetry = 1, CmdRdRetry = 1, CmdWrRetry = 1 };
-            eu.Open(1);
+            eu.Open(0);
             eu.WriteCmd(0x4f, 0, 0, new byte[] { 0, 1 });
             DorritraUsbException ex = Assert.Throws<DorritraUsbException>(() => eu.ReadCmd(0x81, 0, 0x14, 1));
             Assert.Equal(Resources.ErrUsbCommReadResult, ex.Message);

@@ -6,7 +6,7 @@ namespace Valnorix.UsbDevice
 {
     /// <summary>
     /// Bridges handle-style calls to WinUsbDevice objects. A "handle" is the device's position in
-    /// myDevs, which is sorted by device path.
+    /// myDevs, which keeps the order the paths were first opened in.
     /// </summary>
     static class VALNORIXProf
     {
@@ -14,7 +14,7 @@ namespace Valnorix.UsbDevice
         public const int INVALID_HANDLE_VALUE = -1;
         public const int MAXUSBDEVICE = 128;
 
-        static SortedList<String, WinUsbDevice> myDevs = new SortedList<String, WinUsbDevice>();
+        static List<KeyValuePair<String, WinUsbDevice>> myDevs = new List<KeyValuePair<String, WinUsbDevice>>();
         /// <summary>
         /// Returns the SetupAPI interface path of the index-th present device with this GUID, or
         /// null if there is none.
@@ -101,7 +101,7 @@ namespace Valnorix.UsbDevice
 
                 // Reuses the entry of a path already in the list (Close leaves entries in place)
                 // and initialises its device again.
-                hDev = myDevs.IndexOfKey(devDescr);
+                hDev = myDevs.FindIndex(d => d.Key == devDescr);
                 
                 if (hDev == -1)
                 {
@@ -111,12 +111,11 @@ namespace Valnorix.UsbDevice
                     {
                         return INVALID_HANDLE_VALUE;
                     }
-                    myDevs.Add(devDescr, xDev);
-                    // The index is looked up again after the add because insertion into the sorted
-                    // list can shift positions.
-                    hDev = myDevs.IndexOfKey(devDescr);
+                    // A new path goes to the end, so the handles already given out do not move.
+                    myDevs.Add(new KeyValuePair<String, WinUsbDevice>(devDescr, xDev));
+                    hDev = myDevs.Count - 1;
                 }
-                else if (!myDevs.Values[hDev].InitializeDevice(devDescr))
+                else if (!myDevs[hDev].Value.InitializeDevice(devDescr))
                 {
                     return INVALID_HANDLE_VALUE;
                 }
@@ -125,7 +124,7 @@ namespace Valnorix.UsbDevice
             {
                 if (hDev != -1)
                 {
-                    myDevs.Values[hDev].CloseDeviceHandle();
+                    myDevs[hDev].Value.CloseDeviceHandle();
                     myDevs.RemoveAt(hDev);
                     return INVALID_HANDLE_VALUE;
                 }
@@ -140,7 +139,7 @@ namespace Valnorix.UsbDevice
             {
                 // The entry stays in the list: removing it would shift the handles that other
                 // callers still hold for later paths.
-                WinUsbDevice xDev = myDevs.Values[hUsb];
+                WinUsbDevice xDev = myDevs[hUsb].Value;
                 xDev.CloseDeviceHandle();
             }
             catch
@@ -158,7 +157,7 @@ namespace Valnorix.UsbDevice
             int hPipe = INVALID_HANDLE_VALUE;
             try
             {
-                WinUsbDevice the_dev = myDevs.Values[hUsb];
+                WinUsbDevice the_dev = myDevs[hUsb].Value;
                 hPipe = hUsb;
             }
             catch
@@ -176,7 +175,7 @@ namespace Valnorix.UsbDevice
             lpNumberForBytesRead = 0;
             try
             {
-                WinUsbDevice the_dev = myDevs.Values[hPipe];
+                WinUsbDevice the_dev = myDevs[hPipe].Value;
                 the_dev.ReadViaBulkTransfer(nNumberOfBytesToRead, lpBuffer, ref lpNumberForBytesRead);
             }
             catch
@@ -189,7 +188,7 @@ namespace Valnorix.UsbDevice
             lpNumberForBytesWrite = 0;
             try
             {
-                WinUsbDevice the_dev = myDevs.Values[hPipe];
+                WinUsbDevice the_dev = myDevs[hPipe].Value;
                 the_dev.WriteViaBulkTransfer(nNumberOfBytesToWrite, lpBuffer, ref lpNumberForBytesWrite);
             }
             catch
