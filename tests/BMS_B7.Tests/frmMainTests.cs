@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -20,15 +21,34 @@ namespace BMS_B7.Tests
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Application.ProductName); }
         }
 
-        static void Pump(Func<bool> done)
+        /// <summary>
+        /// Stands for Application.Run's loop on the test thread: the window's awaits are posted
+        /// here and run between the window's messages.
+        /// </summary>
+        class PumpContext : SynchronizationContext
         {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < 30000)
+            readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+
+            public override void Post(SendOrPostCallback d, object state)
             {
-                Application.DoEvents();
-                Thread.Sleep(10);
+                posted.Enqueue(Tuple.Create(d, state));
             }
-            Assert.True(done());
+
+            public void Pump(Func<bool> done)
+            {
+                var sw = Stopwatch.StartNew();
+                while (!done() && sw.ElapsedMilliseconds < 30000)
+                {
+                    Tuple<SendOrPostCallback, object> work;
+                    while (posted.TryDequeue(out work))
+                    {
+                        work.Item1(work.Item2);
+                    }
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+                Assert.True(done());
+            }
         }
 
         static string AllText(Control c)
@@ -48,6 +68,11 @@ namespace BMS_B7.Tests
             BmsConfig.VerCheck.Urlja = verFile;
             BmsConfig.SaveUserSetting();
 
+            // Mono's own context posts to a control of the thread that first made one, which a
+            // test thread need not be: the controls made here leave this test's context in place.
+            var context = SynchronizationContext.Current;
+            var loop = new PumpContext();
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             var offered = new List<string>();
             using (var poll = new System.Windows.Forms.Timer { Interval = 50 })
             using (var f = new frmMain())
@@ -63,11 +88,14 @@ namespace BMS_B7.Tests
                 poll.Start();
                 bool shown = false;
                 f.Shown += (s, e) => shown = true;
+                SynchronizationContext.SetSynchronizationContext(loop);
                 f.Show();
-                Pump(() => shown && !f.updateRunning);
+                loop.Pump(() => shown && !f.updateRunning);
                 f.Width = width;
                 f.Close();
             }
+            SynchronizationContext.SetSynchronizationContext(context);
+            WindowsFormsSynchronizationContext.AutoInstall = true;
             return offered;
         }
 
