@@ -595,6 +595,10 @@ namespace BMS_B7
                     tBoxStat.Text = Resources.StatusVersionCheck;
                     Update();
                     NewReleaseCheck();
+                    if (IsDisposed)
+                    {
+                        return;
+                    }
                 }
 
                 /* 状態欄表示 */

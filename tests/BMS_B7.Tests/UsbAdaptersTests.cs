@@ -17,7 +17,7 @@ namespace BMS_B7.Tests
     [Collection("BmsConfig")]
     public class UsbAdaptersTests : IDisposable
     {
-        static string ExampleFile([CallerFilePath] string here = "")
+        internal static string ExampleFile([CallerFilePath] string here = "")
         {
             return Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "usb-sim.xml");
         }

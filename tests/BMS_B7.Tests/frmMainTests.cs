@@ -4,8 +4,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using VALNORIX.Types;
 using Xunit;
 
 namespace BMS_B7.Tests
@@ -51,6 +53,8 @@ namespace BMS_B7.Tests
             }
         }
 
+        static int chargersRead;
+
         static string AllText(Control c)
         {
             return c.Text + " " + string.Join(" ", c.Controls.Cast<Control>().Select(AllText));
@@ -58,9 +62,10 @@ namespace BMS_B7.Tests
 
         /// <summary>
         /// Starts the main window with the version file at verFile, closing any new-version dialog
-        /// it offers; returns the texts of the dialogs offered.
+        /// it offers as Open (open) or Close does; returns the texts of the dialogs offered, and
+        /// sets chargersRead to the count of chargers the start read.
         /// </summary>
-        static List<string> StartAndClose(string verFile, int width)
+        static List<string> StartAndClose(string verFile, int width, bool open = false)
         {
             BmsConfig.Initialize(Application.ProductName);
             BmsConfig.VerCheck.Ena = 1;
@@ -82,6 +87,7 @@ namespace BMS_B7.Tests
                     foreach (var dlg in Application.OpenForms.OfType<frmNewVerMessage>().ToArray())
                     {
                         offered.Add(AllText(dlg));
+                        dlg.UrlOpen = open;
                         dlg.Close();
                     }
                 };
@@ -91,6 +97,7 @@ namespace BMS_B7.Tests
                 SynchronizationContext.SetSynchronizationContext(loop);
                 f.Show();
                 loop.Pump(() => shown && !f.updateRunning);
+                chargersRead = ((AdapterCache)typeof(frmMain).GetField("Adapter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).Count;
                 f.Width = width;
                 f.Close();
             }
@@ -109,10 +116,14 @@ namespace BMS_B7.Tests
         [Fact]
         public void NewerVersionIsOfferedWithItsUrl()
         {
-            var offered = StartAndClose(VersionFile(99999), 990);
+            // Open closes the window: the start ends there, and the USB chargers are not read.
+            Environment.SetEnvironmentVariable("VALNORIX_USB_SIM", UsbAdaptersTests.ExampleFile());
+            var offered = StartAndClose(VersionFile(99999), 990, true);
+            Environment.SetEnvironmentVariable("VALNORIX_USB_SIM", null);
 
             Assert.Single(offered);
             Assert.Contains("http://updates.example/bms/v99999", offered[0]);
+            Assert.Equal(0, chargersRead);
         }
 
         [Fact]
