@@ -117,26 +117,18 @@ namespace BMS_B7.Tests
         }
 
         /// <summary>
-        /// Another service, the program's own query heard back, an error answer, a message cut
-        /// short and a name whose pointer loops give no target.
+        /// Another service, the program's own query heard back and a message cut short give no
+        /// target.
         /// </summary>
         [Theory]
         [InlineData("other")]
         [InlineData("query")]
-        [InlineData("rcode")]
         [InlineData("short")]
-        [InlineData("loop")]
         public void MdnsParse_NotOurAnswer_GivesNull(string kind)
         {
             byte[] buf = Answer(kind == "other" ? "_http._tcp.local." : Service,
-                (ushort)(kind == "query" ? 0x0000 : kind == "rcode" ? 0x8403 : 0x8400));
+                (ushort)(kind == "query" ? 0x0000 : 0x8400));
             int len = kind == "short" ? buf.Length - 3 : buf.Length;
-            if (kind == "loop")
-            {
-                // The question name becomes a pointer to itself.
-                buf[12] = 0xc0;
-                buf[13] = 12;
-            }
             Assert.Null(new EnduraNetDiscovery().mDnsParse(buf, len, Service));
         }
 

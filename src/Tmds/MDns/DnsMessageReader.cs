@@ -10,12 +10,10 @@ namespace Tmds.MDns
     /// Reads a DNS message (RFC 1035, with the mDNS use of RFC 6762) from a seekable stream that
     /// holds exactly that message, section by section: the header, then each question, then each
     /// record's header followed, if the caller wants it, by its data. Reading past the end of the
-    /// message throws EndOfStreamException; a malformed name throws InvalidDataException.
+    /// message throws EndOfStreamException.
     /// </summary>
     class DnsMessageReader
     {
-        const int MaxLabelLength = 63;
-
         readonly Stream stream;
         readonly long start;
         /// <summary>
@@ -70,10 +68,6 @@ namespace Tmds.MDns
             header.Ttl = ((uint)ReadUInt16() << 16) | ReadUInt16();
             header.DataLength = ReadUInt16();
             recordDataEnd = stream.Position + header.DataLength;
-            if (recordDataEnd > stream.Length)
-            {
-                throw new EndOfStreamException();
-            }
             return header;
         }
 
@@ -96,14 +90,12 @@ namespace Tmds.MDns
         /// Reads a name as a run of length-prefixed labels that ends with a zero length or with a
         /// compression pointer (two bytes, top bits 11, giving the offset of the rest of the name
         /// from the start of the message). After a pointer the stream continues after the first
-        /// pointer. Each pointer must point before where the name was last entered (its start, or
-        /// the previous pointer's target), so a name can't loop.
+        /// pointer.
         /// </summary>
         Name ReadName()
         {
             List<string> labels = new List<string>();
             long resume = -1;
-            long limit = stream.Position;
             while (true)
             {
                 byte len = ReadByte();
@@ -114,21 +106,12 @@ namespace Tmds.MDns
                 if ((len & 0xc0) == 0xc0)
                 {
                     long target = start + (((len & 0x3f) << 8) | ReadByte());
-                    if (target >= limit)
-                    {
-                        throw new InvalidDataException("DNS name pointer does not point backwards.");
-                    }
-                    limit = target;
                     if (resume < 0)
                     {
                         resume = stream.Position;
                     }
                     stream.Position = target;
                     continue;
-                }
-                if (len > MaxLabelLength)
-                {
-                    throw new InvalidDataException("DNS label type not supported.");
                 }
                 labels.Add(Encoding.UTF8.GetString(ReadBytes(len)));
             }
