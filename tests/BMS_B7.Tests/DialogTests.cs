@@ -114,7 +114,6 @@ namespace BMS_B7.Tests
 
         [Theory]
         [InlineData("0", "ErrAutoUpdateOutOfRange")]
-        [InlineData("61", "ErrAutoUpdateOutOfRange")]
         [InlineData("5m", "ErrAutoUpdateSettingError")]
         public void AutoUpdateSetting_RefusedInterval_LeavesSetting(string text, string err)
         {

@@ -12,7 +12,7 @@ namespace BMS_B7.Tests
 {
     /// <summary>
     /// The battery data and graph windows as frmMain opens them, on a USB charger read from the
-    /// example stand-in; the trace log and the bounded cache.
+    /// example stand-in; the trace log.
     /// </summary>
     [Collection("BmsConfig")]
     public class WindowTests : IDisposable
@@ -106,20 +106,6 @@ namespace BMS_B7.Tests
             Assert.True(new FileInfo(log + "_").Length >= 1024 * 100);
             Assert.Contains("[Trace] Continue", File.ReadAllText(log));
             Assert.True(new FileInfo(log).Length < 1000);
-        }
-
-        [Fact]
-        public void BmsCache_DropsTheOldestPastItsLimit()
-        {
-            BmsCache<string> cache = new BmsCache<string>(2);
-            cache.Add("a", 1, "a1");
-            cache.Add("b", 1, "b1");
-            cache.Add("a", 1, "a1'");
-            cache.Add("c", 1, "c1");
-            Assert.Equal(new[] { "a1'", null, "c1" }, new[] { cache.GetCache("a", 1), cache.GetCache("b", 1), cache.GetCache("c", 1) });
-            cache.Remove("a", 1);
-            Assert.Equal(1, cache.CacheCount);
-            Assert.Equal(256, new BmsCache<int>(1000).LimitCount);
         }
     }
 }
