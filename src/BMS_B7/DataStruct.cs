@@ -303,17 +303,17 @@ namespace BMS_B7
         /// </summary>
         public void MaxMin()
         {
-            // Unused cells left at 0 pull vmin to 0. For example v1=4100, v2=4050, v3=v4=0 gives
-            // vmax=4100 and vmin=0.
+            // Unused cells left at 0 are passed over for vmin. For example v1=4100, v2=4050,
+            // v3=v4=0 gives vmax=4100 and vmin=4050.
             vmax = v1;
             vmin = v1;
             if (vmax < v2) { vmax = v2; }
             if (vmax < v3) { vmax = v3; }
             if (vmax < v4) { vmax = v4; }
 
-            if (vmin > v2) { vmin = v2; }
-            if (vmin > v3) { vmin = v3; }
-            if (vmin > v4) { vmin = v4; }
+            if (v2 != 0 && vmin > v2) { vmin = v2; }
+            if (v3 != 0 && vmin > v3) { vmin = v3; }
+            if (v4 != 0 && vmin > v4) { vmin = v4; }
         }
         public bool Balance(int threshold)
         {

@@ -1505,6 +1505,10 @@ namespace BMS_B7
             req[27] = ns.geteway[1];
             req[28] = ns.geteway[2];
             req[29] = ns.geteway[3];
+            req[30] = ns.dns[0];
+            req[31] = ns.dns[1];
+            req[32] = ns.dns[2];
+            req[33] = ns.dns[3];
             req[34] = ns.dhcp;
 
             this.Request(req, out res);

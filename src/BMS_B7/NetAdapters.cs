@@ -232,8 +232,8 @@ namespace BMS_B7 {
 
                     while(true) {
 						// One AutoResetEvent serves both the timer and incoming packets. Several
-						// signals before a wait count as one, so only one packet is taken per
-						// wake.
+						// signals before a wait count as one, so the event is set again after each
+						// packet taken, until the queue is empty.
 						MdnsEvent.WaitOne();
 						if (MdnsStop) break;
 
@@ -244,9 +244,9 @@ namespace BMS_B7 {
 						}
 						//検出したデバイスを処理する
 						byte[] buff;
-						// An empty queue means the timer caused this wake, so the loop goes back
-						// to waiting.
+						// An empty queue sends the loop back to waiting.
 						if (MdnsQue.Dequeue(out buff) == false) continue;
+						MdnsEvent.Set();
 						//デバイスかどうか
 						devTarget tg = GetMdnsTarget(buff, MdnsCash, BmsConfig.NetAdaptersHostnames);
 						if (tg == null) continue;
@@ -337,6 +337,7 @@ namespace BMS_B7 {
                     }
                     byte[] buff;
                     if(MdnsQue.Dequeue(out buff) == false) continue;
+                    MdnsEvent.Set();
 
                     var tg = GetMdnsTarget(buff, MdnsCash);
                     if(tg == null) continue;
@@ -426,7 +427,8 @@ namespace BMS_B7 {
 				}
 			}
 
-			AdapterInfo[] ret = alist.ToArray();
+			// Adapters whose product ID matches no configured model are left out.
+			AdapterInfo[] ret = alist.ToArray().Where(a => AdapterTypeIsFound(a.Pid) != null).ToArray();
 			foreach(var ai in ret) {
 				// Model limits are looked up from the product ID that was read from each device.
 				AdapterModel am = AdapterTypeIsFound(ai.Pid);
@@ -501,6 +503,7 @@ namespace BMS_B7 {
                         //検出したデバイスを処理する
                         byte[] buff;
                         if (MdnsQue.Dequeue(out buff) == false) continue;
+                        MdnsEvent.Set();
                         //デバイスかどうか
                         tg = GetMdnsTarget(buff, MdnsCash, ai.hostName);
                         if (tg == null) continue;
@@ -595,6 +598,7 @@ namespace BMS_B7 {
                         //検出したデバイスを処理する
                         byte[] buff;
                         if (MdnsQue.Dequeue(out buff) == false) continue;
+                        MdnsEvent.Set();
                         //デバイスかどうか
                         tg = GetMdnsTarget(buff, MdnsCash, hname);
                         if (tg == null) continue;
@@ -697,6 +701,7 @@ namespace BMS_B7 {
                         //検出したデバイスを処理する
                         byte[] buff;
                         if (MdnsQue.Dequeue(out buff) == false) continue;
+                        MdnsEvent.Set();
                         //デバイスかどうか
                         tg = GetMdnsTarget(buff, MdnsCash, ai.hostName);
                         if (tg == null) continue;
@@ -795,6 +800,7 @@ namespace BMS_B7 {
                         //検出したデバイスを処理する
                         byte[] buff;
                         if (MdnsQue.Dequeue(out buff) == false) continue;
+                        MdnsEvent.Set();
                         //デバイスかどうか
                         tg = GetMdnsTarget(buff, MdnsCash, hname);
                         if (tg == null) continue;
@@ -900,6 +906,7 @@ namespace BMS_B7 {
                         //検出したデバイスを処理する
                         byte[] buff;
                         if(MdnsQue.Dequeue(out buff) == false) continue;
+                        MdnsEvent.Set();
                         //デバイスかどうか
                         tg = GetMdnsTarget(buff, MdnsCash, ai.hostName);
                         if(tg == null) continue;

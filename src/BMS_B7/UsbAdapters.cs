@@ -85,7 +85,14 @@ namespace BMS_B7
         {
             EnduraUsb eu = OpenEdrUsb(ai.uIndex);
             if (eu != null) {
-                byte[] temp = eu.ReadCmd(0x40, 0, 0, 0x12);
+                byte[] temp;
+                try {
+                    temp = eu.ReadCmd(0x40, 0, 0, 0x12);
+                }
+                catch {
+                    eu.Close();
+                    throw;
+                }
                 // Offsets 4 and 18..21 are the pid and serial bytes, the same offsets SysInfoRead
                 // uses on its longer reply.
                 if (IsCurrentAdapter(ai, temp[4], temp[18], temp[19], temp[20], temp[21]) == true) {
@@ -101,7 +108,14 @@ namespace BMS_B7
                     // contiguous indexes from 0.
                     break;
                 }
-                byte[] temp = eu.ReadCmd(0x40, 0, 0, 0x12);
+                byte[] temp;
+                try {
+                    temp = eu.ReadCmd(0x40, 0, 0, 0x12);
+                }
+                catch {
+                    eu.Close();
+                    throw;
+                }
                 if (IsCurrentAdapter(ai, temp[4], temp[18], temp[19], temp[20], temp[21]) == true) {
                     return eu;
                 }

@@ -622,7 +622,7 @@ namespace BMS_B7
             {
                 Option = true;
                 cBoxCurrent.Visible = true;
-                cBoxAnalog.Visible = false;
+                cBoxAnalog.Visible = true;
                 if (enableDelelte == 1)
                 {
                     btnDelete.Visible = true;

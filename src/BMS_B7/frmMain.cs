@@ -366,6 +366,7 @@ namespace BMS_B7
                 });
                 aiusb = await tUsb;
                 AdapterCacheUpdate(ainet, aiusb);
+                ViewUpdate();
             }
         }
 

@@ -78,7 +78,12 @@ namespace BMS_B7
             //--------------------
             // 非同期受信を再開する
             //--------------------
-            soc.BeginReceive( mstate.buff , 0 , mstate.buff.Length , SocketFlags.None , new AsyncCallback( OnmDnsReceive ) , mstate );
+            try {
+                soc.BeginReceive( mstate.buff , 0 , mstate.buff.Length , SocketFlags.None , new AsyncCallback( OnmDnsReceive ) , mstate );
+            }
+            catch {
+                // closeBrowse closed the socket while the packet was handled.
+            }
 
         }//!OnmDnsReceive 
 

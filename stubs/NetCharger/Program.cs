@@ -150,8 +150,9 @@ namespace NetCharger
                         Set(net, "Ip", IpStr(q, 18));
                         Set(net, "Mask", IpStr(q, 22));
                         Set(net, "Gateway", IpStr(q, 26));
+                        Set(net, "Dns", IpStr(q, 30));
                         Set(net, "Dhcp", q[34]);
-                        Log("network <- {0}/{1} gw {2} dhcp {3}", S(net, "Ip"), S(net, "Mask"), S(net, "Gateway"), q[34]);
+                        Log("network <- {0}/{1} gw {2} dns {3} dhcp {4}", S(net, "Ip"), S(net, "Mask"), S(net, "Gateway"), S(net, "Dns"), q[34]);
                         return Reply(0);
                     case Command.WifiInfoRead:
                         r = Reply(96);

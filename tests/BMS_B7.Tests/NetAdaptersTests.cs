@@ -117,6 +117,10 @@ namespace BMS_B7.Tests
             AdapterInfo[] infos = net.SysInfoUpdate(false);
 
             Assert.Equal(new[] { HostA, HostB }, infos.Select(i => i.hostName).OrderBy(h => h));
+
+            // Chargers whose product ID no configured model has are left out.
+            BmsConfig.AdapterConfigs.RemoveAll(m => m.ProductID == 0x3A);
+            Assert.Empty(net.SysInfoUpdate(false));
         }
 
         [Fact]
@@ -202,6 +206,7 @@ namespace BMS_B7.Tests
             ns.ipaddr = new byte[] { 10, 231, 0, 40 };
             ns.netmask = new byte[] { 255, 255, 0, 0 };
             ns.geteway = new byte[] { 10, 231, 0, 254 };
+            ns.dns = old.dns;
             try
             {
                 net.AdapterSetting(HostB, ns);
@@ -210,6 +215,7 @@ namespace BMS_B7.Tests
                 Assert.Equal(ns.ipaddr, back.ipaddr);
                 Assert.Equal(ns.netmask, back.netmask);
                 Assert.Equal(ns.geteway, back.geteway);
+                Assert.Equal(new byte[] { 10, 231, 0, 1 }, back.dns);
                 Assert.Equal((byte)0, back.dhcp);
                 Assert.Equal("lab-ap", back.ssid);
                 Assert.Equal("secret-7", back.password);

@@ -105,6 +105,16 @@ namespace BMS_B7.Tests
             {
                 Assert.Equal(2, usb.SysInfoUpdate(false).Length);
             }
+
+            // A balanced three-cell pack leaves its fourth cell at 0: no alert.
+            XDocument doc = XDocument.Load(simFile);
+            doc.Descendants("Channel").Single(c => (string)c.Attribute("id") == "CAM-B").Descendants("Pack").Single().SetAttributeValue("cells", "4100 4090 4095");
+            doc.Save(simFile);
+            AdapterInfo vl3 = Model(usb.SysInfoUpdate(true), "VL-4Si"), vl4 = Model(usb.SysInfoUpdate(true), "VL-4Si");
+            vl3.ConditionUpdate(BmsConfig.CellBalance, null);
+            vl4.ConditionUpdate(BmsConfig.CellBalance, vl3);
+            Assert.Equal(4090, vl4.Channel[1].Battery.vcells[0].vmin);
+            Assert.Equal(-1, vl4.Channel[1].Battery.vcells.ConditionError());
         }
 
         [Fact]

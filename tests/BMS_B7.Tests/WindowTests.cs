@@ -80,6 +80,11 @@ namespace BMS_B7.Tests
 
                 Call(dlg, "SaveCSV", csv);
                 Call(dlg, "SaveImage", bmp);
+
+                // Behind the option key the analog curve can be chosen.
+                dlg.Show();
+                dlg.SetOption(true, 2);
+                Assert.True(dlg.Controls.Find("cBoxAnalog", true).Single().Visible);
             }
             string[] lines = File.ReadAllLines(csv, Encoding.GetEncoding("shift_jis"));
             File.Delete(csv);

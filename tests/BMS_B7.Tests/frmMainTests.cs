@@ -53,7 +53,7 @@ namespace BMS_B7.Tests
             }
         }
 
-        static int chargersRead;
+        static int chargersRead, alertsShown;
 
         static string AllText(Control c)
         {
@@ -63,7 +63,8 @@ namespace BMS_B7.Tests
         /// <summary>
         /// Starts the main window with the version file at verFile, closing any new-version dialog
         /// it offers as Open (open) or Close does; returns the texts of the dialogs offered, and
-        /// sets chargersRead to the count of chargers the start read.
+        /// sets chargersRead to the count of chargers the start read and alertsShown to the count of
+        /// enabled cell-balance buttons.
         /// </summary>
         static List<string> StartAndClose(string verFile, int width, bool open = false)
         {
@@ -98,6 +99,7 @@ namespace BMS_B7.Tests
                 f.Show();
                 loop.Pump(() => shown && !f.updateRunning);
                 chargersRead = ((AdapterCache)typeof(frmMain).GetField("Adapter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).Count;
+                alertsShown = Enumerable.Range(1, 4).Sum(ch => f.Controls.Find("btnInfomation" + ch + "_bms", true).Count(b => b.Enabled && b.Tag != null));
                 f.Width = width;
                 f.Close();
             }
@@ -129,9 +131,14 @@ namespace BMS_B7.Tests
         [Fact]
         public void StartWithOlderVersionRefreshesAndSavesSettingsOnClose()
         {
+            // The quick read and the full read that follows it raise CAM-B's alert.
+            Environment.SetEnvironmentVariable("VALNORIX_USB_SIM", UsbAdaptersTests.ExampleFile());
             var offered = StartAndClose(VersionFile(0), 1010);
+            Environment.SetEnvironmentVariable("VALNORIX_USB_SIM", null);
 
             Assert.Empty(offered);
+            Assert.Equal(2, chargersRead);
+            Assert.Equal(1, alertsShown);
             Assert.True(File.Exists(Path.Combine(SettingDir, "ModelSetting.xml")));
             Assert.True(File.Exists(Path.Combine(SettingDir, "Trace.log")));
             Assert.Contains("<Width>1010</Width>", File.ReadAllText(Path.Combine(SettingDir, "BmsSetting.xml")));
