@@ -433,7 +433,8 @@ namespace BMS_B7
 
             for (int j = 0; j < (UserConfig.Adapter.DupRetry + 1); j++)
             {
-                lastList = curList;
+                // A retry keeps the list from before the first try, not the aborted one.
+                if (j == 0) lastList = curList;
                 curList = new List<AdapterInfo>(UsbMaxIndex);
                 for (int i = 0; i < UsbMaxIndex; i++)
                 {

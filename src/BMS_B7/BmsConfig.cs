@@ -320,11 +320,17 @@ namespace BMS_B7
 					}
 					if(adps != null) {
 						// Older files are stamped as version 2 and written back before being
-						// indexed, so the upgrade runs at most once per file.
+						// indexed, so the upgrade runs once per file; a file that cannot be
+						// written back is logged and still indexed.
 						if(adps.cVer != 2) {
 							adps.cVer = 2;
-							SaveAdapterSetting(adps);
-							Trace.Log("Update", file + " V2");
+							try {
+								SaveAdapterSetting(adps);
+								Trace.Log("Update", file + " V2");
+							}
+							catch(Exception ex) {
+								Trace.Log(string.Format("AdapterSetting Write Error:{0}", file), ex);
+							}
 						}
 
 						// Type 0 files go to the USB index and type 1 to the network index; any

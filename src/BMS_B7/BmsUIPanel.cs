@@ -143,7 +143,7 @@ namespace BMS_B7
 			lblRtime.Font = new Font("Arial", 8.25F, FontStyle.Regular, GraphicsUnit.Point, ((Byte)(0)));
 			lblRtime.Left = 6;
 			lblRtime.Top = 162;
-			lblRtime.Name = "lblRcap" + (Id + 1).ToString();
+			lblRtime.Name = "lblRtime" + (Id + 1).ToString();
 			lblRtime.Text = Properties.Resources.lblRtime;
 			Ctrl[valnorix++] = lblRtime;
 

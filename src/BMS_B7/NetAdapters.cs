@@ -348,6 +348,7 @@ namespace BMS_B7 {
                     // AggregateException handler below.
                     tlist.Add(Task.Factory.StartNew(() => {
 						Exception ex = null;
+						bool added = false;
                         for(int i = 0; i < BmsConfig.netAdapter.Retry; i++) {
                             try {
                                 using(EnduraNetSession ens = new EnduraNetSession(BmsConfig.netAdapter.SocTimeout)) {
@@ -355,8 +356,11 @@ namespace BMS_B7 {
                                         SysInfoRead(ens, tg, ai);
                                         // The adapter is added to the list before the time is
                                         // written. A failure in the time write does not undo the
-                                        // add.
-                                        alist.Add(ai);
+                                        // add, and a retry does not add it again.
+                                        if(!added) {
+                                            alist.Add(ai);
+                                            added = true;
+                                        }
 
                                         if(daytimeSetting) {
                                             ens.TimezoneWrite();

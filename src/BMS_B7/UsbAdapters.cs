@@ -232,6 +232,7 @@ namespace BMS_B7
             if (pid == 0) {
                 ai.Channel[ch].Vmt = 0;
                 ai.Channel[ch].Battery.vcells = null;
+                digi.Pid = 0;
                 return;
             }
 

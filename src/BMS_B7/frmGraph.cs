@@ -469,8 +469,13 @@ namespace BMS_B7
 
             // GraphBmp is both the displayed image and the bitmap read by GetPixel in the hover
             // handler. It stays null until the first draw, which disables the readout.
+            Bitmap oldBmp = GraphBmp;
             GraphBmp = new Bitmap(pictureBox1.Width, pictureBox1.Height);
             pictureBox1.Image = (Image)GraphBmp;
+            if (oldBmp != null)
+            {
+                oldBmp.Dispose();
+            }
             using (Graphics g = Graphics.FromImage(pictureBox1.Image))
             {
                 // Only text is anti-aliased. Lines keep their exact pen colours, which the

@@ -190,13 +190,15 @@ namespace BMS_B7
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.IgnoreWhitespace = true;
-                XmlReader reader = XmlReader.Create(url, settings);
-                while (reader.Read())
+                using (XmlReader reader = XmlReader.Create(url, settings))
                 {
-                    if (reader.NodeType == XmlNodeType.Element)
+                    while (reader.Read())
                     {
-                        if (reader.LocalName == "version") verstr = reader.ReadString();
-                        else if (reader.LocalName == "url") vurl = reader.ReadString();
+                        if (reader.NodeType == XmlNodeType.Element)
+                        {
+                            if (reader.LocalName == "version") verstr = reader.ReadString();
+                            else if (reader.LocalName == "url") vurl = reader.ReadString();
+                        }
                     }
                 }
             }
@@ -1287,7 +1289,7 @@ namespace BMS_B7
 
                 // After deleting the graph, status is read back under the same lock so the panel
                 // shows the device's new state.
-                if (frmGrpDlg.IsDelete && ai.uIndex >= 0)
+                if (frmGrpDlg.IsDelete && ai != null && ai.uIndex >= 0)
                 {
                     /* グラフ情報削除 */
                     lock (UsbAdapter.ifLock)

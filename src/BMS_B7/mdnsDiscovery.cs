@@ -91,18 +91,24 @@ namespace BMS_B7
         private Socket createSocket( int ifindex )
         {
             Socket _socket = new Socket( AddressFamily.InterNetwork , SocketType.Dgram , ProtocolType.Udp );
-            // ReuseAddress lets several sockets, one per interface, and other mDNS responders on
-            // the host all bind port 5353.
-            _socket.SetSocketOption( SocketOptionLevel.Socket , SocketOptionName.ReuseAddress , true );
-            // MulticastInterface at IP level takes the interface index in network byte order,
-            // hence the HostToNetworkOrder call.
-            _socket.SetSocketOption( SocketOptionLevel.IP , SocketOptionName.MulticastInterface , IPAddress.HostToNetworkOrder( ifindex ) );
-            _socket.MulticastLoopback = false;
-            _socket.Bind( new IPEndPoint( IPAddress.Any , 5353 ) );
-            IPAddress addr = IPAddress.Parse( "224.0.0.251" );
-            _socket.SetSocketOption( SocketOptionLevel.IP , SocketOptionName.AddMembership , new MulticastOption( addr , ifindex ) );
-            // A TTL of 1 keeps queries on the local link, as multicast DNS requires.
-            _socket.SetSocketOption( SocketOptionLevel.IP , SocketOptionName.MulticastTimeToLive , 1 );
+            try {
+                // ReuseAddress lets several sockets, one per interface, and other mDNS responders on
+                // the host all bind port 5353.
+                _socket.SetSocketOption( SocketOptionLevel.Socket , SocketOptionName.ReuseAddress , true );
+                // MulticastInterface at IP level takes the interface index in network byte order,
+                // hence the HostToNetworkOrder call.
+                _socket.SetSocketOption( SocketOptionLevel.IP , SocketOptionName.MulticastInterface , IPAddress.HostToNetworkOrder( ifindex ) );
+                _socket.MulticastLoopback = false;
+                _socket.Bind( new IPEndPoint( IPAddress.Any , 5353 ) );
+                IPAddress addr = IPAddress.Parse( "224.0.0.251" );
+                _socket.SetSocketOption( SocketOptionLevel.IP , SocketOptionName.AddMembership , new MulticastOption( addr , ifindex ) );
+                // A TTL of 1 keeps queries on the local link, as multicast DNS requires.
+                _socket.SetSocketOption( SocketOptionLevel.IP , SocketOptionName.MulticastTimeToLive , 1 );
+            }
+            catch {
+                _socket.Close();
+                throw;
+            }
             return _socket;
         }
 
@@ -233,6 +239,8 @@ namespace BMS_B7
             int scode = 1;
             string instanceName = "-";
             IPAddress target = IPAddress.Parse( "0.0.0.0" );
+            string hostName = null;
+            Dictionary<string , IPAddress> hostAddrs = new Dictionary<string , IPAddress>();
             ushort port = 0;
             try {
                 Tmds.MDns.Header Header = Reader.ReadHeader();
@@ -253,7 +261,7 @@ namespace BMS_B7
                         // Aレコード対応
                         //--------------------
                         if ( recordHeader.Type == Tmds.MDns.RecordType.A ) {
-                            target = Reader.ReadARecord();
+                            hostAddrs[ recordHeader.Name.ToString() ] = Reader.ReadARecord();
                         }
                         //--------------------
                         // SRVレコード対応
@@ -270,7 +278,7 @@ namespace BMS_B7
                                 // records left unread (PTR, TXT, other SRV) is passed over by the
                                 // next ReadRecordHeader.
                                 Tmds.MDns.SrvRecord srvRecord = Reader.ReadSrvRecord();
-                                string hostName = srvRecord.Target.ToString();
+                                hostName = srvRecord.Target.ToString();
                                 port = srvRecord.Port;
                             }
                         } //!SRV
@@ -283,7 +291,8 @@ namespace BMS_B7
             catch {
                 scode = 0;
             }
-            if ( scode == 1 && port > 0 )   // 正常応答の場合
+            // The address is the A record of the SRV target host.
+            if ( scode == 1 && port > 0 && hostAddrs.TryGetValue( hostName , out target ) )   // 正常応答の場合
             {
                 // The first label of a four-label name becomes hostName, for example "Chg1" from
                 // "Chg1._valnorix_bms._tcp.local".

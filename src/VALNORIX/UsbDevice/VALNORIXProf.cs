@@ -41,6 +41,7 @@ namespace Valnorix.UsbDevice
                 result = DeviceManagement.SetupDiEnumDeviceInterfaces(hDevInfo, IntPtr.Zero, ref pGuid, index, ref deviceInterfaceData);
                 if (!result)
                 {
+                    DeviceManagement.SetupDiDestroyDeviceInfoList(hDevInfo);
                     return null;
                 }
 
