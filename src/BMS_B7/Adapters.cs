@@ -414,11 +414,11 @@ namespace BMS_B7
         /// </summary>
         public int uIndex(int listIndex)
         {
-            int valnorix = -1;
+            int index = -1;
             if (curList.Count > listIndex)
-                valnorix = curList[listIndex].uIndex;
+                index = curList[listIndex].uIndex;
 
-            return valnorix;
+            return index;
         }
 
         /// <summary>

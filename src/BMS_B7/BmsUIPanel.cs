@@ -38,7 +38,7 @@ namespace BMS_B7
 		/// </summary>
 		private void InitChannelPanel()
 		{
-			int valnorix = 0;
+			int index = 0;
 
 			gboxBase = new GroupBox();
 			gboxBase.Font = new Font("Arial", 9F, FontStyle.Regular, GraphicsUnit.Point, ((Byte)(0)));
@@ -62,7 +62,7 @@ namespace BMS_B7
 			btnChid.Text = string.Format("xx-{0}", Id);
 			btnChid.TabStop = false;
 			btnChid.UseVisualStyleBackColor = false;
-			Ctrl[valnorix++] = btnChid;
+			Ctrl[index++] = btnChid;
 
 			tboxStat = new TextBox();
 			tboxStat.Font = new Font("Arial", 11.25F, FontStyle.Bold, GraphicsUnit.Point, ((Byte)(0)));
@@ -78,7 +78,7 @@ namespace BMS_B7
 			tboxStat.Text = "CHARGING";
 			tboxStat.TextAlign = HorizontalAlignment.Center;
 			tboxStat.TabStop = false;
-			Ctrl[valnorix++] = tboxStat;
+			Ctrl[index++] = tboxStat;
 
 			lblBattery = new Label();
 			lblBattery.AutoSize = true;
@@ -87,7 +87,7 @@ namespace BMS_B7
 			lblBattery.Top = 98;
 			lblBattery.Name = "lblBattery" + (Id + 1).ToString();
 			lblBattery.Text = Properties.Resources.lblBattery;
-			Ctrl[valnorix++] = lblBattery;
+			Ctrl[index++] = lblBattery;
 
 			tboxModel = new TextBox();
 			tboxModel.Font = new Font("Arial", 9.75F, FontStyle.Bold, GraphicsUnit.Point, ((Byte)(0)));
@@ -103,7 +103,7 @@ namespace BMS_B7
 			tboxModel.Text = "E-XXX";
 			tboxModel.TextAlign = HorizontalAlignment.Center;
 			tboxModel.TabStop = false;
-			Ctrl[valnorix++] = tboxModel;
+			Ctrl[index++] = tboxModel;
 
 			lblRcap = new Label();
 			lblRcap.AutoSize = true;
@@ -112,7 +112,7 @@ namespace BMS_B7
 			lblRcap.Top = 129;
 			lblRcap.Name = "lblRcap" + (Id + 1).ToString();
 			lblRcap.Text = Properties.Resources.lblRcap;
-			Ctrl[valnorix++] = lblRcap;
+			Ctrl[index++] = lblRcap;
 
 			tboxRcap = new TextBox();
 			tboxRcap.Font = new Font("Arial", 9.75F, FontStyle.Bold, GraphicsUnit.Point, ((Byte)(0)));
@@ -136,7 +136,7 @@ namespace BMS_B7
 			tboxRcap.Text = "12Wh";
 			tboxRcap.TextAlign = HorizontalAlignment.Center;
 			tboxRcap.TabStop = false;
-			Ctrl[valnorix++] = tboxRcap;
+			Ctrl[index++] = tboxRcap;
 
 			lblRtime = new Label();
 			lblRtime.AutoSize = true;
@@ -145,7 +145,7 @@ namespace BMS_B7
 			lblRtime.Top = 162;
 			lblRtime.Name = "lblRtime" + (Id + 1).ToString();
 			lblRtime.Text = Properties.Resources.lblRtime;
-			Ctrl[valnorix++] = lblRtime;
+			Ctrl[index++] = lblRtime;
 
 			tboxRtim = new TextBox();
 			tboxRtim.Font = new Font("Arial", 9.75F, FontStyle.Bold, GraphicsUnit.Point, ((Byte)(0)));
@@ -161,7 +161,7 @@ namespace BMS_B7
 			tboxRtim.Text = "120min";
 			tboxRtim.TextAlign = HorizontalAlignment.Center;
 			tboxRtim.TabStop = false;
-			Ctrl[valnorix++] = tboxRtim;
+			Ctrl[index++] = tboxRtim;
 
 			btnInfo = new cButton();
 			btnInfo.BackColor = System.Drawing.SystemColors.Control;
@@ -173,7 +173,7 @@ namespace BMS_B7
 			btnInfo.Height = 25;
 			btnInfo.TabStop = false;
 			btnInfo.UseVisualStyleBackColor = false;
-			Ctrl[valnorix++] = btnInfo;
+			Ctrl[index++] = btnInfo;
 
 			btnBms = new cButton();
 			btnBms.BackColor = System.Drawing.SystemColors.Control;
@@ -185,7 +185,7 @@ namespace BMS_B7
 			btnBms.Height = 25;
 			btnBms.TabStop = false;
 			btnBms.UseVisualStyleBackColor = false;
-			Ctrl[valnorix++] = btnBms;
+			Ctrl[index++] = btnBms;
 
 			btnGraph = new cButton();
 			btnGraph.BackColor = System.Drawing.SystemColors.Control;
@@ -197,7 +197,7 @@ namespace BMS_B7
 			btnGraph.Height = 25;
 			btnGraph.TabStop = false;
 			btnGraph.UseVisualStyleBackColor = false;
-			Ctrl[valnorix++] = btnGraph;
+			Ctrl[index++] = btnGraph;
 
 			gboxBase.Controls.AddRange(Ctrl);
 		}

@@ -65,16 +65,16 @@ namespace BMS_B7
             int x = 14;
             // Always builds exactly four channel boxes, matching the four-slot Channel array
             // allocated in the constructor; Update later hides the ones beyond MaxChannel.
-            for ( int valnorix = 0 ; valnorix < 4 ; valnorix++ )
+            for ( int ch = 0 ; ch < 4 ; ch++ )
             {
-                ChannelPanel p = new ChannelPanel( valnorix );
+                ChannelPanel p = new ChannelPanel( ch );
                 p.gboxBase.Top = 52;
                 p.gboxBase.Left = x;
                 // Boxes are laid left to right with a 14 pixel gap before each, so each box's Left
                 // depends on the widths of all boxes before it.
                 x += p.gboxBase.Width;
                 x += 14;
-                Channel[valnorix] = p;
+                Channel[ch] = p;
                 pnlBase.Controls.Add( p.gboxBase );
             }
         }//!InitChgrPanel
@@ -118,10 +118,10 @@ namespace BMS_B7
         public void Enable( AdapterInfo ai )
         {
             btnChgr.Enabled = true;
-            for ( int valnorix = 0 ; valnorix < this.Channel.Length ; valnorix++ )
+            for ( int ch = 0 ; ch < this.Channel.Length ; ch++ )
             {
                 // Channel boxes are enabled by index, so ChannelPanel sees which slot it fills.
-                Channel[valnorix].Enable( ai , valnorix );
+                Channel[ch].Enable( ai , ch );
             }
         }
 
@@ -148,33 +148,33 @@ namespace BMS_B7
             btnChgr.Enabled = true;
             btnChgr.Tag = ai.keyString( );
 
-            for ( int valnorix = 0 ; valnorix < this.Channel.Length ; valnorix++ )
+            for ( int ch = 0 ; ch < this.Channel.Length ; ch++ )
             {
                 // Channel boxes update first; the rules below then override the button states they
                 // set, so this order matters.
-                Channel[valnorix].Update( ai , valnorix );
+                Channel[ch].Update( ai , ch );
                 // ja 放電器の場合はBMSとグラフのボタンを押せないようにする
                 // en If so, disable the BMS and Graph buttons.
-                if ( ai.Channel[valnorix].Disbox != 1 ) {
-                    Channel[valnorix].btnBms.Enabled = false;
-                    Channel[valnorix].btnGraph.Enabled = false;
+                if ( ai.Channel[ch].Disbox != 1 ) {
+                    Channel[ch].btnBms.Enabled = false;
+                    Channel[ch].btnGraph.Enabled = false;
                 }
 
                 // Slots at or beyond MaxChannel have every button disabled as well as being
                 // hidden, so they stay inert if shown again elsewhere.
-                if ( ai.MaxChannel > valnorix )
+                if ( ai.MaxChannel > ch )
                 {
-                    Channel[valnorix].gboxBase.Text = "CH " + ( valnorix + 1 ).ToString( );
-                    Channel[valnorix].gboxBase.Visible = true;
+                    Channel[ch].gboxBase.Text = "CH " + ( ch + 1 ).ToString( );
+                    Channel[ch].gboxBase.Visible = true;
                 }
                 else
                 {
-                    Channel[valnorix].gboxBase.Text = " ";
-                    Channel[valnorix].btnChid.Enabled = false;
-                    Channel[valnorix].btnInfo.Enabled = false;
-                    Channel[valnorix].btnBms.Enabled = false;
-                    Channel[valnorix].btnGraph.Enabled = false;
-                    Channel[valnorix].gboxBase.Visible = false;
+                    Channel[ch].gboxBase.Text = " ";
+                    Channel[ch].btnChid.Enabled = false;
+                    Channel[ch].btnInfo.Enabled = false;
+                    Channel[ch].btnBms.Enabled = false;
+                    Channel[ch].btnGraph.Enabled = false;
+                    Channel[ch].gboxBase.Visible = false;
                 }
             }
 

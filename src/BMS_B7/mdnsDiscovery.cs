@@ -136,11 +136,11 @@ namespace BMS_B7
                         && ni.Supports( NetworkInterfaceComponent.IPv4 )
                         && ( ni.OperationalStatus == OperationalStatus.Up ) ) {
 
-                        int ifValnorix = ni.GetIPProperties().GetIPv4Properties().Index;
+                        int ifindex = ni.GetIPProperties().GetIPv4Properties().Index;
 
                         // A single interface that fails here aborts the whole browse, not only
                         // that interface.
-                        Socket soc = this.createSocket( ifValnorix );
+                        Socket soc = this.createSocket( ifindex );
                         socList.Add( soc );
                     }
                 }
