@@ -57,7 +57,7 @@ namespace BMS_B7
 			get { return UserSetting.ViewMax; }
 		}
 
-		public static CellBalanceConditon CellBalance
+		public static CellBalanceCondition CellBalance
 		{  // read only
 			get { return UserSetting.CellBalanceCondition; }
 		}

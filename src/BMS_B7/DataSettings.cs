@@ -27,7 +27,7 @@ namespace BMS_B7
         public NetAdapter netAdapter;			// ネットワークアダプタ固有の設定
         public AutoUpdateSetting AutoUpdate;		// 自動更新用の設定
         public GraphSetting Graph;			// グラフ用の設定
-        public CellBalanceConditon CellBalanceCondition;// セルバランス条件設定
+        public CellBalanceCondition CellBalanceCondition;// セルバランス条件設定
         public WindowSize WinSize;			// ウィンドウのサイズ
 
         public BmsAppSetting()
@@ -40,7 +40,7 @@ namespace BMS_B7
             netAdapter = new NetAdapter();
             AutoUpdate = new AutoUpdateSetting();
             Graph = new GraphSetting();
-            CellBalanceCondition = new CellBalanceConditon();
+            CellBalanceCondition = new CellBalanceCondition();
             WinSize = new WindowSize();
         }
     }
@@ -265,12 +265,12 @@ namespace BMS_B7
         }
     }
 
-    public class CellBalanceConditon
+    public class CellBalanceCondition
     {
         public CellBalanceFullCharge Fullcharge;
         public CellBalanceCharging Charging;
 
-        public CellBalanceConditon()
+        public CellBalanceCondition()
         {
             Fullcharge = new CellBalanceFullCharge();
             Charging = new CellBalanceCharging();

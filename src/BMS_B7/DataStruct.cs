@@ -113,7 +113,7 @@ namespace BMS_B7
         /// Carries the alert counters over from a previous snapshot ai, channel by channel. If ai
         /// is null or has a different channel count, each channel is evaluated with no history.
         /// </summary>
-        public void ConditionUpdate(CellBalanceConditon cellCond, AdapterInfo ai=null)
+        public void ConditionUpdate(CellBalanceCondition cellCond, AdapterInfo ai=null)
         {
             ChannelInfo[] ci2 = null;
 
@@ -125,11 +125,11 @@ namespace BMS_B7
             {
                 if (ci2 != null)
                 {
-                    Channel[i].ConditionUpadte(cellCond, ci2[i]);
+                    Channel[i].ConditionUpdate(cellCond, ci2[i]);
                 }
                 else
                 {
-                    Channel[i].ConditionUpadte(cellCond, null);
+                    Channel[i].ConditionUpdate(cellCond, null);
                 }
             }
         }
@@ -244,7 +244,7 @@ namespace BMS_B7
         /// Vmt, Pid, model name and serial string. Otherwise counting starts again from the current
         /// cells.
         /// </summary>
-        public void ConditionUpadte(CellBalanceConditon cellCond,ChannelInfo ci=null)
+        public void ConditionUpdate(CellBalanceCondition cellCond,ChannelInfo ci=null)
         {
             CellVoltages cv2 = null;
             _VmcStat vs;
@@ -378,7 +378,7 @@ namespace BMS_B7
             }
         }
 
-        public void ConditionUpdate(_VmcStat vs, CellBalanceConditon cond, CellVoltages cv = null)
+        public void ConditionUpdate(_VmcStat vs, CellBalanceCondition cond, CellVoltages cv = null)
         {
             Int32 i;
             Int32 rs = rSelect;
