@@ -447,9 +447,9 @@ namespace BMS_B7 {
 					ai.DisEndVolMin = 110;
 				}
 				//VMC ID の作成
-				string ssid = ai.SerialStr();
+				string serial = ai.SerialStr();
 				// The view ID is the name, model name and serial, separated by four spaces each.
-				ai.ViewID = string.Format("{0}    {1}    {2}", ai.Name, ai.ModelName, ssid);
+				ai.ViewID = string.Format("{0}    {1}    {2}", ai.Name, ai.ModelName, serial);
 
 				//ネットワークアダプタ設定の探索
 				AdapterSetting setting = BmsConfig.AttachAdapterSetting(ai.hostName);
@@ -964,8 +964,8 @@ namespace BMS_B7 {
 				throw new EnduraNetException(Properties.Resources.ErrNetCommWrite);
 			}
 			// The view ID is rebuilt because the name read back from the device may have changed.
-			string ssid = ai.SerialStr();
-			ai.ViewID = string.Format("{0}    {1}    {2}", ai.Name, ai.ModelName, ssid);
+			string serial = ai.SerialStr();
+			ai.ViewID = string.Format("{0}    {1}    {2}", ai.Name, ai.ModelName, serial);
 		}
 
 		/// <summary>

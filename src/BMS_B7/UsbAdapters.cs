@@ -682,7 +682,7 @@ namespace BMS_B7
                 ushort max = (ushort)(buf[24] << 8 | buf[25]);
                 ushort v_lsb = (ushort)(buf[20] << 8 | buf[21]);     // for volの補正
                 ushort a_lsb = (ushort)(buf[22] << 8 | buf[23]);     // for ampの補正
-                byte interval = buf[19];
+                byte sample_bytes = buf[19];
                 int prog = 0;
 
                 GraphInfo info = new GraphInfo(max);
@@ -730,14 +730,14 @@ namespace BMS_B7
                     info.initialCap = buf[4];
                 }
 
-                // interval here is the bytes per sample. A zero value would make the divisions
+                // sample_bytes is the size of one sample. A zero value would make the divisions
                 // below throw.
                 if (max > 0) {      // データ1個以上
                     int max_pos = 0;           // 表示データ数
 
                     // read & calc
-                    byte n_read = (byte)(60 / interval);
-                    byte n_read_bytes = (byte)(n_read * interval);
+                    byte n_read = (byte)(60 / sample_bytes);
+                    byte n_read_bytes = (byte)(n_read * sample_bytes);
                     ushort read_pos = 0x8e;
                     double sumLoad = 0.0;
                     double sumCapacity = 0.0;
@@ -751,7 +751,7 @@ namespace BMS_B7
                     while (max > 0) {
                         if (max < n_read) {
                             n_read = (byte)max;
-                            n_read_bytes = (byte)(n_read * interval);
+                            n_read_bytes = (byte)(n_read * sample_bytes);
                         }
                         byte high_pos = (byte)(read_pos >> 8);
                         byte low_pos = (byte)(read_pos & 0xff);
@@ -769,16 +769,16 @@ namespace BMS_B7
                             info.gRec.cur[max_pos] = t_cur;
                             info.gRec.vol[max_pos++] = t_vol;
 
-                            double cLoad = (double)t_cur / 1000000.0;
-                            double cVol = (double)t_vol / 1000000.0;
-                            double cPower = cLoad * cVol;
+                            double cCur = t_cur / 1000000.0;
+                            double cVol = t_vol / 1000000.0;
+                            double cPower = cCur * cVol;
                             sumLoad += cPower;
                             // Each sample's power is divided by the number of samples per hour,
                             // which gives energy per sample. Example: a 36 s interval gives 100
                             // samples per hour.
                             sumCapacity += (cPower / (3600 / info.interval));
 
-                            ri += interval;
+                            ri += sample_bytes;
                         }
                         if (read_pos == n1 && info.Compare(ai.Channel[ch].Graph, max_pos) == 0) {
                             info = ai.Channel[ch].Graph;

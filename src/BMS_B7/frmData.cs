@@ -25,8 +25,7 @@ namespace BMS_B7
 			tBoxUserID.Text = bd.UsreidStr();
 			tBoxCycle.Text = string.Format("{0}", bd.Cyc);
 			// Capacity is stored in tenths: 123 shows as "12.3Ah".
-			double ff = bd.NominalCap / 10.0;
-			tBoxCapacity.Text = string.Format("{0:0.0}Ah/{1}Wh", ff, bd.InitialCap);
+			tBoxCapacity.Text = string.Format("{0:0.0}Ah/{1}Wh", bd.NominalCap / 10.0, bd.InitialCap);
 			tBoxFfcDate.Text = bd.Ffcdate.Str();
 			tBoxDisDate1.Text = bd.DisRec[0].idate.Str();
 			tBoxDisLoad1.Text = string.Format("{0}W", bd.DisRec[0].load);

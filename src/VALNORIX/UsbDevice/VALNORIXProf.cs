@@ -84,7 +84,7 @@ namespace Valnorix.UsbDevice
         public static int OpenMask(uint uFlag, byte uClass, byte uSubClass, ushort uVendor, ushort uProduct, byte bBcdDevice, int index)
         {
             int hDev = INVALID_HANDLE_VALUE;
-            string devDescr;
+            string devicePathName;
             Guid pGuid = new Guid(WINUSB_ENDURA_GUID_STRING);
 
             if (index >= MAXUSBDEVICE)
@@ -94,29 +94,29 @@ namespace Valnorix.UsbDevice
 
             try
             {
-                devDescr = GetDevicePathName(pGuid, index);
-                if (devDescr == null)
+                devicePathName = GetDevicePathName(pGuid, index);
+                if (devicePathName == null)
                 {
                     return INVALID_HANDLE_VALUE;
                 }
 
                 // Reuses the entry of a path already in the list (Close leaves entries in place)
                 // and initialises its device again.
-                hDev = myDevs.FindIndex(d => d.Key == devDescr);
+                hDev = myDevs.FindIndex(d => d.Key == devicePathName);
                 
                 if (hDev == -1)
                 {
                     // new device
                     WinUsbDevice xDev = new WinUsbDevice();
-                    if (!xDev.InitializeDevice(devDescr))
+                    if (!xDev.InitializeDevice(devicePathName))
                     {
                         return INVALID_HANDLE_VALUE;
                     }
                     // A new path goes to the end, so the handles already given out do not move.
-                    myDevs.Add(new KeyValuePair<String, WinUsbDevice>(devDescr, xDev));
+                    myDevs.Add(new KeyValuePair<String, WinUsbDevice>(devicePathName, xDev));
                     hDev = myDevs.Count - 1;
                 }
-                else if (!myDevs[hDev].Value.InitializeDevice(devDescr))
+                else if (!myDevs[hDev].Value.InitializeDevice(devicePathName))
                 {
                     return INVALID_HANDLE_VALUE;
                 }
@@ -171,31 +171,31 @@ namespace Valnorix.UsbDevice
         /// Any transfer error is swallowed, and the number of bytes moved (0 on error) is the only
         /// sign of failure; WriteFile works the same way.
         /// </summary>
-        public static int ReadFile(int hPipe, byte[] lpBuffer, uint nNumberOfBytesToRead,  ref uint lpNumberForBytesRead, uint lpOverlapped) {
+        public static int ReadFile(int hPipe, byte[] lpBuffer, uint nNumberOfBytesToRead,  ref uint lpNumberOfBytesRead, uint lpOverlapped) {
             
-            lpNumberForBytesRead = 0;
+            lpNumberOfBytesRead = 0;
             try
             {
                 WinUsbDevice the_dev = myDevs[hPipe].Value;
-                the_dev.ReadViaBulkTransfer(nNumberOfBytesToRead, lpBuffer, ref lpNumberForBytesRead);
+                the_dev.ReadViaBulkTransfer(nNumberOfBytesToRead, lpBuffer, ref lpNumberOfBytesRead);
             }
             catch
             {
             }
-            return (int)lpNumberForBytesRead;
+            return (int)lpNumberOfBytesRead;
         }
-        public static int WriteFile(int hPipe, byte[] lpBuffer, uint nNumberOfBytesToWrite, ref uint lpNumberForBytesWrite, uint lpOverlapped)
+        public static int WriteFile(int hPipe, byte[] lpBuffer, uint nNumberOfBytesToWrite, ref uint lpNumberOfBytesWritten, uint lpOverlapped)
         {
-            lpNumberForBytesWrite = 0;
+            lpNumberOfBytesWritten = 0;
             try
             {
                 WinUsbDevice the_dev = myDevs[hPipe].Value;
-                the_dev.WriteViaBulkTransfer(nNumberOfBytesToWrite, lpBuffer, ref lpNumberForBytesWrite);
+                the_dev.WriteViaBulkTransfer(nNumberOfBytesToWrite, lpBuffer, ref lpNumberOfBytesWritten);
             }
             catch
             {
             }
-            return (int)lpNumberForBytesWrite;
+            return (int)lpNumberOfBytesWritten;
             
         }
 
