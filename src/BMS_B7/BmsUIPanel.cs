@@ -165,7 +165,7 @@ namespace BMS_B7
 
 			btnInfo = new cButton();
 			btnInfo.BackColor = System.Drawing.SystemColors.Control;
-			btnInfo.Image = (Image)Properties.Resources.btn_info;
+			btnInfo.Image = Properties.Resources.btn_info;
 			btnInfo.Left = 168;
 			btnInfo.Top = 92;
 			btnInfo.Name = "btnInfomation" + (Id + 1).ToString() + "_bms";
@@ -177,7 +177,7 @@ namespace BMS_B7
 
 			btnBms = new cButton();
 			btnBms.BackColor = System.Drawing.SystemColors.Control;
-			btnBms.Image = (Image)Properties.Resources.btn_bms;
+			btnBms.Image = Properties.Resources.btn_bms;
 			btnBms.Left = 168;
 			btnBms.Top = 124;
 			btnBms.Name = "btnChannel" + (Id + 1).ToString() + "_bms";
@@ -189,7 +189,7 @@ namespace BMS_B7
 
 			btnGraph = new cButton();
 			btnGraph.BackColor = System.Drawing.SystemColors.Control;
-			btnGraph.Image = (Image)Properties.Resources.btn_grp;
+			btnGraph.Image = Properties.Resources.btn_grp;
 			btnGraph.Left = 168;
 			btnGraph.Top = 156;
 			btnGraph.Name = "btnChannel" + (Id + 1).ToString() + "_graph";

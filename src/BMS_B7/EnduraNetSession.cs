@@ -1251,7 +1251,7 @@ namespace BMS_B7
             while (gi.rec_count > cnt)
             {
                 // req next 14 records
-                int rcnt = (int)(gi.rec_count - cnt);
+                int rcnt = gi.rec_count - cnt;
                 if (rcnt > 14)              // max 14 log records
                 {
                     rcnt = 14;
@@ -1270,7 +1270,7 @@ namespace BMS_B7
                 // 0x2C and 0x01.
                 req[2] = (byte)cnt;            // offset
                 req[3] = (byte)(cnt >> 8);     // offset
-                req[4] = (byte)size;            // 18 bytes per log
+                req[4] = size;            // 18 bytes per log
                 req[5] = 0;
 
                 this.Request(req, out res);
@@ -1487,11 +1487,11 @@ namespace BMS_B7
             byte[] req = new byte[56];
 
             req[0] = (byte)Command.NetworkInfoWrite;
-            req[1] = (byte)0;
-            req[2] = (byte)0xaa;
-            req[3] = (byte)0x55;
-            req[4] = (byte)50;
-            req[5] = (byte)0;
+            req[1] = 0;
+            req[2] = 0xaa;
+            req[3] = 0x55;
+            req[4] = 50;
+            req[5] = 0;
 
             req[18] = ns.ipaddr[0];
             req[19] = ns.ipaddr[1];

@@ -480,7 +480,7 @@ namespace BMS_B7 {
             MdnsCash.Clear();
             MdnsEvent.Reset();
             Exception ex1 = null;
-            using (System.Timers.Timer tm = new System.Timers.Timer((double)BmsConfig.netAdapter.mdnsCyc)) {
+            using (System.Timers.Timer tm = new System.Timers.Timer(BmsConfig.netAdapter.mdnsCyc)) {
                 int cyc = 0;
                 tm.Elapsed += (sender, e) => {
                     if (cyc < BmsConfig.netAdapter.mdnsRetry) {
@@ -575,7 +575,7 @@ namespace BMS_B7 {
             MdnsCash.Clear();
             MdnsEvent.Reset();
             Exception ex1 = null;
-            using (System.Timers.Timer tm = new System.Timers.Timer((double)BmsConfig.netAdapter.mdnsCyc)) {
+            using (System.Timers.Timer tm = new System.Timers.Timer(BmsConfig.netAdapter.mdnsCyc)) {
                 int cyc = 0;
                 tm.Elapsed += (sender, e) => {
                     if (cyc < BmsConfig.netAdapter.mdnsRetry) {
@@ -678,7 +678,7 @@ namespace BMS_B7 {
             MdnsCash.Clear();
             MdnsEvent.Reset();
             Exception ex1 = null;
-            using (System.Timers.Timer tm = new System.Timers.Timer((double)BmsConfig.netAdapter.mdnsCyc)) {
+            using (System.Timers.Timer tm = new System.Timers.Timer(BmsConfig.netAdapter.mdnsCyc)) {
                 int cyc = 0;
                 tm.Elapsed += (sender, e) => {
                     if (cyc < BmsConfig.netAdapter.mdnsRetry) {
@@ -777,7 +777,7 @@ namespace BMS_B7 {
             MdnsCash.Clear();
             MdnsEvent.Reset();
             Exception ex1 = null;
-            using (System.Timers.Timer tm = new System.Timers.Timer((double)BmsConfig.netAdapter.mdnsCyc)) {
+            using (System.Timers.Timer tm = new System.Timers.Timer(BmsConfig.netAdapter.mdnsCyc)) {
                 int cyc = 0;
                 tm.Elapsed += (sender, e) => {
                     if (cyc < BmsConfig.netAdapter.mdnsRetry) {
@@ -883,7 +883,7 @@ namespace BMS_B7 {
             MdnsEvent.Reset();
             Exception ex1 = null;
 
-            using(System.Timers.Timer tm = new System.Timers.Timer((double)BmsConfig.netAdapter.mdnsCyc)) {
+            using(System.Timers.Timer tm = new System.Timers.Timer(BmsConfig.netAdapter.mdnsCyc)) {
                 int cyc = 0;
                 tm.Elapsed += (sender, e) => {
                     if(cyc < BmsConfig.netAdapter.mdnsRetry) {

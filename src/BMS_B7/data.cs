@@ -120,12 +120,12 @@ namespace BMS_B7
         public String cStr()
         {
             // Stored in half degrees from -20 °C. Example: 90 gives 25.0 °C, which is 77.0 °F.
-            double t = (double)(temp * 0.5 - 20.0);
+            double t = temp * 0.5 - 20.0;
             return String.Format("{0:0.0}", t);
         }
         public String fStr()
         {
-            double t = (double)(temp * 0.5 - 20.0);
+            double t = temp * 0.5 - 20.0;
             double f = (1.8 * t + 32.0);
             return String.Format("{0:0.0}", f);
         }

@@ -45,7 +45,7 @@ namespace BMS_B7
 		public frmChgrSetting(AdapterInfo ai)
 		{
 			adpInfo = ai;
-			maxCh = Math.Min((int)ai.MaxChannel, ai.Channel.Length);
+			maxCh = Math.Min(ai.MaxChannel, ai.Channel.Length);
 			// A USB charger's ID lives only in its local setting; a network charger's is its name.
 			if (ai.uIndex >= 0)
 			{

@@ -471,7 +471,7 @@ namespace BMS_B7
             // handler. It stays null until the first draw, which disables the readout.
             Bitmap oldBmp = GraphBmp;
             GraphBmp = new Bitmap(pictureBox1.Width, pictureBox1.Height);
-            pictureBox1.Image = (Image)GraphBmp;
+            pictureBox1.Image = GraphBmp;
             if (oldBmp != null)
             {
                 oldBmp.Dispose();
@@ -815,7 +815,7 @@ namespace BMS_B7
             float originY = (e.Graphics.VisibleClipBounds.Height - imageSizeH) / 2.0F;
             float originX = (e.Graphics.VisibleClipBounds.Width - imageSizeW) / 2.0F;
 
-            e.Graphics.DrawImage((Image)bmp, originX, originY, imageSizeW, imageSizeH);
+            e.Graphics.DrawImage(bmp, originX, originY, imageSizeW, imageSizeH);
 
             // The dialog always prints as a single page.
             e.HasMorePages = false;
