@@ -544,14 +544,12 @@ namespace BMS_B7
         {
             // Bytes are decoded as ASCII, so unused trailing zero bytes stay in the string as '\0'
             // characters.
-            string arsc = Encoding.ASCII.GetString(Lot);
-            return arsc;
+            return Encoding.ASCII.GetString(Lot);
         }
 
         public string UsreidStr()
         {
-            string arsc = Encoding.ASCII.GetString(UserID);
-            return arsc;
+            return Encoding.ASCII.GetString(UserID);
         }
     }
 

@@ -519,8 +519,7 @@ namespace BMS_B7
             if (BmsConfig.AutoUpdate.Ena != 0)
             {
                 // Intval is in minutes. For example, 5 gives 5 × 60 × 1000 = 300000 ms.
-                int ival = BmsConfig.AutoUpdate.Intval * 60 * 1000;
-                UpdateTimer.Interval = ival;
+                UpdateTimer.Interval = BmsConfig.AutoUpdate.Intval * 60 * 1000;
                 UpdateTimer.Start();
                 tBoxStat.Text = Resources.StatusAuto;
 

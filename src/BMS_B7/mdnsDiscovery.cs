@@ -250,7 +250,7 @@ namespace BMS_B7
                     // 質問セクションを読み飛ばす
                     //--------------------
                     for ( int i = 0; i < Header.QuestionCount; i++ ) {
-                        var question = Reader.ReadQuestion();
+                        Reader.ReadQuestion();
                     }
                     //--------------------
                     // 質問レスポンス、権威レスポンス、追加レスポンスを読み込む

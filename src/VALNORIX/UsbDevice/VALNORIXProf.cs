@@ -140,8 +140,7 @@ namespace Valnorix.UsbDevice
             {
                 // The entry stays in the list: removing it would shift the handles that other
                 // callers still hold for later paths.
-                WinUsbDevice xDev = myDevs[hUsb].Value;
-                xDev.CloseDeviceHandle();
+                myDevs[hUsb].Value.CloseDeviceHandle();
             }
             catch
             {
@@ -176,8 +175,7 @@ namespace Valnorix.UsbDevice
             lpNumberOfBytesRead = 0;
             try
             {
-                WinUsbDevice the_dev = myDevs[hPipe].Value;
-                the_dev.ReadViaBulkTransfer(nNumberOfBytesToRead, lpBuffer, ref lpNumberOfBytesRead);
+                myDevs[hPipe].Value.ReadViaBulkTransfer(nNumberOfBytesToRead, lpBuffer, ref lpNumberOfBytesRead);
             }
             catch
             {
@@ -189,8 +187,7 @@ namespace Valnorix.UsbDevice
             lpNumberOfBytesWritten = 0;
             try
             {
-                WinUsbDevice the_dev = myDevs[hPipe].Value;
-                the_dev.WriteViaBulkTransfer(nNumberOfBytesToWrite, lpBuffer, ref lpNumberOfBytesWritten);
+                myDevs[hPipe].Value.WriteViaBulkTransfer(nNumberOfBytesToWrite, lpBuffer, ref lpNumberOfBytesWritten);
             }
             catch
             {
