@@ -66,7 +66,7 @@ namespace BMS_B7
 
 			tboxStat = new TextBox();
 			tboxStat.Font = new Font("Arial", 11.25F, FontStyle.Bold, GraphicsUnit.Point, ((Byte)(0)));
-			tboxStat.BackColor = Color.FromArgb(230, 0, 0);
+			tboxStat.BackColor = BmsStateColor.Charge;
 			tboxStat.ForeColor = Color.Black;
 			tboxStat.Left = 9;
 			tboxStat.Top = 55;

@@ -173,7 +173,7 @@ namespace BMS_B7
         public bool IsGraphExist()
         {
             bool ret = false;
-            if ((BmsStat == 0x40) || (BmsStat == 0x80))
+            if ((BmsStat == (byte)_BmsStat.Chg) || (BmsStat == (byte)_BmsStat.DisChg))
             {
                 ret = true;
             }
@@ -233,7 +233,7 @@ namespace BMS_B7
         public bool BatteryIsDigital()
         {
             bool ret = false;
-            if (Vmt == 1)
+            if (Vmt == (byte)BtType.VmtIbat)
             {
                 ret = true;
             }

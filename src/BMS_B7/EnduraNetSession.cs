@@ -44,7 +44,7 @@ namespace BMS_B7
             }
             catch (Exception ex)
             {
-                lastError = 70002;
+                lastError = (int)NetErr.c_connect;
                 sockError = 0;
                 throw ex;
             }
@@ -67,13 +67,13 @@ namespace BMS_B7
             }
             catch (SocketException se)
             {
-                lastError = 70002;
+                lastError = (int)NetErr.c_connect;
                 sockError = se.ErrorCode;
                 throw se;
             }
             catch (Exception ex)
             {
-                lastError = 70002;
+                lastError = (int)NetErr.c_connect;
                 sockError = 0;
                 throw ex;
             }
@@ -93,13 +93,13 @@ namespace BMS_B7
             }
             catch (SocketException se)
             {
-                lastError = 70002;
+                lastError = (int)NetErr.c_connect;
                 sockError = se.ErrorCode;
                 throw se;
             }
             catch (Exception ex)
             {
-                lastError = 70002;
+                lastError = (int)NetErr.c_connect;
                 sockError = 0;
                 throw ex;
             }
@@ -128,13 +128,13 @@ namespace BMS_B7
             }
             catch (SocketException se)
             {
-                lastError = 70003;
+                lastError = (int)NetErr.c_write;
                 sockError = se.ErrorCode;
                 throw se;
             }
             catch (Exception ex)
             {
-                lastError = 70003;
+                lastError = (int)NetErr.c_write;
                 sockError = 0;
                 throw ex;
             }
@@ -203,13 +203,13 @@ namespace BMS_B7
             }
             catch (SocketException se)
             {
-                lastError = 70004;
+                lastError = (int)NetErr.c_read;
                 sockError = se.ErrorCode;
                 throw se;
             }
             catch (Exception ex)
             {
-                lastError = 70004;
+                lastError = (int)NetErr.c_read;
                 sockError = 0;
                 throw ex;
             }
@@ -321,7 +321,7 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("read wifiinfo fail.");
             }
 
@@ -329,7 +329,7 @@ namespace BMS_B7
             // in 64 bytes from 38.
             if (res.Length < 102)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("read wifiinfo packe size fail.");
             }
 
@@ -360,7 +360,7 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("read netinfo fail.");
             }
 
@@ -368,7 +368,7 @@ namespace BMS_B7
             // NetworkInfoWrite fills.
             if (res.Length < 56)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("read netinfo packe size fail.");
             }
 
@@ -414,14 +414,14 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("read chinfo fail.");
             }
 
             // 54 = 6 + 48.
             if (res.Length < 54)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("read chinfo packe size fail.");
             }
 
@@ -470,13 +470,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("chselect fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("chselect packe size fail.");
             }
 
@@ -510,13 +510,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("chselect fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("chselect packe size fail.");
             }
 
@@ -542,14 +542,14 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("read chstat fail.");
             }
 
             // 34 = 6 + 28.
             if (res.Length < 34)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("read chstat packe size fail.");
             }
 
@@ -800,13 +800,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("read batdata req fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("read batdata req packe size fail.");
             }
 
@@ -833,13 +833,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("read batdata fail.");
             }
 
             if (res.Length < 0x9a)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("read batdata packe size fail.");
             }
 
@@ -852,8 +852,8 @@ namespace BMS_B7
             // vt
             byte vt = cbuf.GetByte(res, 6);
             // The battery type is forced to 0, 1 or 2.
-            if (vt != 1 && vt != 2)
-                vt = 0;
+            if (vt != (byte)BtType.VmtIbat && vt != (byte)BtType.VmtSbat)
+                vt = (byte)BtType.VmtNone;
 
             // sn
             byte dummy = cbuf.GetByte(res, 7);
@@ -1071,13 +1071,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("read loghead fail.");
             }
 
             if (res.Length < 228)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("read loghead packe size fail.");
             }
 
@@ -1277,13 +1277,13 @@ namespace BMS_B7
 
                 if (res == null)
                 {
-                    if (this.lastError == 0) { this.lastError = 80002; }
+                    if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                     throw new EnduraNetException("read logrec fail.");
                 }
 
                 if (res.Length < (6 + size))
                 {
-                    this.lastError = 70005;
+                    this.lastError = (int)NetErr.c_packetSize;
                     throw new EnduraNetException("read logrec packe size fail.");
                 }
 
@@ -1369,13 +1369,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("tzone write fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("tzone write size fail.");
             }
 
@@ -1412,13 +1412,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("daytime write fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("daytime write size fail.");
             }
 
@@ -1461,13 +1461,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("read chgname fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("read chgname packe size fail.");
             }
 
@@ -1515,13 +1515,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("net write fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("net write packe size fail.");
             }
 
@@ -1595,13 +1595,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("wifi write fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("wifi write packe size fail.");
             }
 
@@ -1633,13 +1633,13 @@ namespace BMS_B7
 
             if (res == null)
             {
-                if (this.lastError == 0) { this.lastError = 80002; }
+                if (this.lastError == 0) { this.lastError = (int)NetErr.i_err; }
                 throw new EnduraNetException("bms start fail.");
             }
 
             if (res.Length < 6)
             {
-                this.lastError = 70005;
+                this.lastError = (int)NetErr.c_packetSize;
                 throw new EnduraNetException("bms start packe size fail.");
             }
 

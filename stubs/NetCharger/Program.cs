@@ -232,7 +232,7 @@ namespace NetCharger
             int type = N(b, "Type");
             r[6] = (byte)type;
             LStr(r, 8, S(b, "Serial"), 15);
-            if (type == 1)
+            if (type == (int)BtType.VmtIbat)
             {
                 // Digital battery: words big-endian.
                 r[31] = (byte)N(b, "RemainingCap");
@@ -272,7 +272,7 @@ namespace NetCharger
                 int[] cells = S(b, "Cells").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
                 for (int k = 0; k < cells.Length && k < 4; k++) Le(r, 146 + k * 2, cells[k]);
             }
-            else if (type == 2)
+            else if (type == (int)BtType.VmtSbat)
             {
                 // Map battery: words little-endian, capacities in mAh (Mode bit 15) or mWh.
                 Le(r, 30, N(b, "Mode"));
@@ -294,14 +294,14 @@ namespace NetCharger
             r[0x18] = (byte)interval;
             r[0x46] = (byte)type;
             LStr(r, 0x48, S(b, "Serial"), 15);
-            if (type == 1)
+            if (type == (int)BtType.VmtIbat)
             {
                 r[119] = (byte)N(b, "ProductId");
                 r[120] = (byte)N(b, "Version");
                 r[121] = (byte)N(b, "InitialCap");
                 Be(r, 0xb8, Date(b, "FirstCharge"));
             }
-            else if (type == 2)
+            else if (type == (int)BtType.VmtSbat)
             {
                 Le(r, 94, N(b, "Mode"));
                 Le(r, 136, N(b, "RemainingCap"));

@@ -123,7 +123,7 @@ namespace Valnorix.UsbDevice
             }
             catch
             {
-                if (hDev != -1)
+                if (hDev != INVALID_HANDLE_VALUE)
                 {
                     myDevs[hDev].Value.CloseDeviceHandle();
                     myDevs.RemoveAt(hDev);
