@@ -10,7 +10,7 @@ using Xunit;
 namespace BMS_B7.Tests
 {
     /// <summary>
-    /// The network jobs through NetAdapters as frmMain and frmAdapterList call it, against the
+    /// The network calls of NetAdapters as frmMain and frmAdapterList make them, against the
     /// stand-in chargers of stubs/net-chargers/ (started by `stubs/netns up`; the tests run inside
     /// the bms_app namespace). Without the stand-in they fail. Values a test writes to a charger
     /// are restored, or live on a channel no other test reads.

@@ -9,7 +9,7 @@ using Xunit;
 namespace BMS_B7.Tests
 {
     /// <summary>
-    /// The support classes the jobs rest on: the mDNS answer as EnduraNetDiscovery.mDnsParse
+    /// The support classes the adapters rest on: the mDNS answer as EnduraNetDiscovery.mDnsParse
     /// reads it (through Tmds.MDns.DnsMessageReader), and the AdapterCache frmMain keeps.
     /// </summary>
     public class SupportTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace BMS_B7.Tests
 {
     /// <summary>
-    /// The USB jobs through UsbAdapters as frmMain and frmData call it, on the simulated chargers
+    /// The USB calls of UsbAdapters as frmMain and frmData make them, on the simulated chargers
     /// of stubs/usb-sim.xml (a VL-4Si with firmware 6.1 and an ESC-4i with firmware 5.2).
     /// </summary>
     [Collection("BmsConfig")]
@@ -245,16 +245,16 @@ namespace BMS_B7.Tests
             doc.Root.Elements("Charger").Single(c => (string)c.Attribute("name") == "VL-4Si").Remove();
             doc.Save(simFile);
 
-            Action[] jobs = {
+            Action[] calls = {
                 () => usb.SysInfoUpdate(vl),
                 () => usb.BatteryInfoUpdate(vl, 0),
                 () => usb.BmsRecordingStart(vl, 0),
                 () => usb.VmChannelIdSetting(vl, new[] { "X" }),
                 () => usb.GraphInfoUpdate(vl, 0, null),
             };
-            foreach (Action job in jobs)
+            foreach (Action call in calls)
             {
-                Assert.Equal(Resources.ErrUsbConnectionChanged, Assert.Throws<BmsException>(job).Message);
+                Assert.Equal(Resources.ErrUsbConnectionChanged, Assert.Throws<BmsException>(call).Message);
             }
             usb.SysInfoUpdate(esc);
             Assert.Equal("ESC-4i", Assert.Single(usb.SysInfoUpdate(true)).ModelName);
